@@ -7,7 +7,7 @@ using UnityEngine;
 using UnityEngine.Audio;
 using static SoldaTec.DynamicSoundController;
 
-// The scene: a car with the controller, a wind position on it, a listener a few metres behind.
+// The scene: a car with the controller, a wind position object, a listener a few metres behind.
 GameObject car = new GameObject("Car");
 DynamicSoundController controller = car.AddComponent<DynamicSoundController>();
 controller.engineShakeSetting = EngineShake.Off;
@@ -71,11 +71,7 @@ for (int frame = 1; frame <= 300; frame++)
     bool isReversing = phase == "reverse";
     float targetRPM = phase == "rev up" ? maxRPMLimit : phase == "reverse" ? 2000 : phase == "fast" ? 5500 : idleRPM;
     rpm = Math.Min(maxRPMLimit, rpm + Math.Clamp(targetRPM - rpm, -3000 * step, 4000 * step));
-    speed = phase == "rev up" ? rpm / 200 : phase == "reverse" ? 8 : phase == "fast" ? speed + 100 * step : Math.Max(0, speed - 10 * step);
-    if (phase == "fast" && speed < 120)
-    {
-        speed = 120;
-    }
+    speed = phase == "rev up" ? rpm / 200 : phase == "reverse" ? 8 : phase == "fast" ? Math.Max(120, speed + 100 * step) : Math.Max(0, speed - 10 * step);
 
     // 1 while the gas is pressed, 2 once it is released.
     oneShotController = pressing ? 1 : oneShotController == 1 ? 2 : oneShotController;
