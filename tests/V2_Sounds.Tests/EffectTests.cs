@@ -7,16 +7,16 @@ namespace SoldaTec.Tests
 {
     public class EffectTests
     {
-        private static AudioSource Whine(Scene scene, AudioSource source, bool enabled, bool isReversing)
+        private static AudioSource Whine(Scene scene, AudioSource source, bool enabled, bool isReversing, bool withClip = true)
         {
             // Car speed 27.5 over 55: volume 0.4, pitch 1.
-            return DynamicSoundReverseGear(scene.car, source, scene.clip, AudioRolloffMode.Logarithmic, scene.audioFloats, scene.mixerGroup,
+            return DynamicSoundReverseGear(scene.car, source, withClip ? scene.clip : null, AudioRolloffMode.Logarithmic, scene.audioFloats, scene.mixerGroup,
                                            Curve(0, 0.8f), Curve(0.5f, 1.5f), scene.dynamicFloats, OptimiseAudioSources.Off, true, enabled, isReversing, 27.5f);
         }
 
-        private static AudioSource Beep(Scene scene, AudioSource source, bool enabled, bool isReversing)
+        private static AudioSource Beep(Scene scene, AudioSource source, bool enabled, bool isReversing, bool withClip = true)
         {
-            return DynamicSoundReverseBeep(scene.car, source, scene.clip, AudioRolloffMode.Logarithmic, scene.audioFloats, 0.7f, scene.mixerGroup,
+            return DynamicSoundReverseBeep(scene.car, source, withClip ? scene.clip : null, AudioRolloffMode.Logarithmic, scene.audioFloats, 0.7f, scene.mixerGroup,
                                            OptimiseAudioSources.Off, true, enabled, isReversing);
         }
 
@@ -32,6 +32,9 @@ namespace SoldaTec.Tests
             source = Whine(scene, source, true, false);
             Assert.False(source.isPlaying);
             Assert.Equal(0, source.volume);
+
+            // Enabled without a clip, it plays nothing.
+            Assert.Null(Whine(scene, null, true, true, false));
         }
 
         [Fact]
@@ -45,6 +48,9 @@ namespace SoldaTec.Tests
             source = Beep(scene, source, true, false);
             Assert.False(source.isPlaying);
             Assert.Equal(0, source.volume);
+
+            // Enabled without a clip, it plays nothing.
+            Assert.Null(Beep(scene, null, true, true, false));
         }
 
         [Fact]
@@ -55,10 +61,10 @@ namespace SoldaTec.Tests
             Assert.True(Beep(scene, Beep(scene, null, true, true), false, true) == null);
         }
 
-        private static AudioSource Wind(Scene scene, GameObject windPosition, AudioSource source, WindNoiseEnum enabled)
+        private static AudioSource Wind(Scene scene, GameObject windPosition, AudioSource source, WindNoiseEnum enabled, bool withClip = true)
         {
             // Speed 125 over max speed 250: volume 0.5 x wind master 0.8, pitch 0.9.
-            return WindNoise(windPosition, scene.car, source, scene.clip, Curve(0, 1), Curve(0.6f, 1.2f), enabled, AudioRolloffMode.Linear,
+            return WindNoise(windPosition, scene.car, source, withClip ? scene.clip : null, Curve(0, 1), Curve(0.6f, 1.2f), enabled, AudioRolloffMode.Linear,
                              null, scene.mixerGroup, OptimiseAudioSources.Off, scene.listener, scene.dynamicFloats, 0.8f, 2, 30, scene.audioFloats, 125, 250);
         }
 
@@ -76,11 +82,14 @@ namespace SoldaTec.Tests
             Assert.Equal(30, source.maxDistance);
 
             Assert.True(Wind(scene, windPosition, source, WindNoiseEnum.Off) == null);
+
+            // Enabled without a clip, it plays nothing.
+            Assert.Null(Wind(scene, windPosition, null, WindNoiseEnum.On, false));
         }
 
-        private static AudioSource Valves(Scene scene, AudioSource source, float[] valveFloats, EngineValve enabled)
+        private static AudioSource Valves(Scene scene, AudioSource source, float[] valveFloats, EngineValve enabled, bool withClips = true)
         {
-            AudioClip[] clips = { new AudioClip { name = "valve_1" }, new AudioClip { name = "valve_2" } };
+            AudioClip[] clips = withClips ? new[] { new AudioClip { name = "valve_1" }, new AudioClip { name = "valve_2" } } : null;
             return ValvesSFX(null, scene.car, source, clips, AudioRolloffMode.Logarithmic, enabled, scene.mixerGroup, Curve(0.2f, 1),
                              scene.listener, valveFloats, scene.audioFloats, scene.dynamicFloats);
         }
@@ -109,11 +118,12 @@ namespace SoldaTec.Tests
 
             Assert.Null(source.lastOneShotClip);
             Assert.True(Valves(scene, source, valveFloats, EngineValve.Off) == null);
+            Assert.Null(Valves(scene, null, valveFloats, EngineValve.Off, false));
         }
 
-        private static AudioSource Crackle(Scene scene, AudioSource source, bool pressing, int oneShotController)
+        private static AudioSource Crackle(Scene scene, AudioSource source, bool pressing, int oneShotController, bool withClip = true)
         {
-            return MufflerCrackleSimple(scene.car, source, scene.clip, AudioRolloffMode.Logarithmic, scene.mixerGroup, Curve(0, 1),
+            return MufflerCrackleSimple(scene.car, source, withClip ? scene.clip : null, AudioRolloffMode.Logarithmic, scene.mixerGroup, Curve(0, 1),
                                         OptimiseAudioSources.Off, scene.dynamicFloats, scene.audioFloats, pressing, true, oneShotController);
         }
 
@@ -129,6 +139,9 @@ namespace SoldaTec.Tests
             Assert.True(source.loop);
             Assert.Equal(0.5f * 0.8f, source.volume, 4);
             Assert.Equal(1.2f, source.pitch, 4);
+
+            // Without a clip, there is nothing to flag.
+            Assert.Null(Crackle(scene, null, false, 2, false));
         }
 
         private static bool RandomCrackleFlagged(Scene scene, bool pressing, bool playDuringShifting, bool isShifting)
@@ -151,6 +164,10 @@ namespace SoldaTec.Tests
             Assert.False(RandomCrackleFlagged(scene, true, true, false));
             Assert.False(RandomCrackleFlagged(scene, true, false, true));
             Assert.True(RandomCrackleFlagged(scene, true, true, true));
+
+            // Of clips left unassigned, there is nothing to flag.
+            Assert.Null(MufflerCrackleRandom(scene.car, null, new AudioClip[2], AudioRolloffMode.Logarithmic, scene.mixerGroup, Curve(0, 1),
+                                             OptimiseAudioSources.Off, scene.dynamicFloats, scene.audioFloats, false, false, true, true, 2));
         }
     }
 }

@@ -59,6 +59,16 @@ namespace SoldaTec.Tests
             DynamicSoundValues(scene.dynamicFloats, 0.5f, 0.8f, 0.5f, 1.2f, 0.01f, 0.5f, 4, 3);
             source = OnLoad(scene, source, null, OptimiseAudioSources.Pause, true);
             Assert.True(source.isPlaying);
+
+            // Out of hearing while still loud, it fades out over half a second, and starts over if heard again in between.
+            OnLoad(scene, source, null, OptimiseAudioSources.Pause, false);
+            Time.time = 1.25f;
+            Assert.Equal(0.6f * 0.8f * 0.8f * 0.5f * 0.25f, OnLoad(scene, source, null, OptimiseAudioSources.Pause, false).volume, 4);
+            OnLoad(scene, source, null, OptimiseAudioSources.Pause, true);
+            Time.time = 1.5f;
+            Assert.True(OnLoad(scene, source, null, OptimiseAudioSources.Pause, false).isPlaying);
+            Time.time = 2;
+            Assert.False(OnLoad(scene, source, null, OptimiseAudioSources.Pause, false).isPlaying);
         }
 
         [Fact]
@@ -75,13 +85,19 @@ namespace SoldaTec.Tests
             AudioSource second = OnLoad(scene, first, null, OptimiseAudioSources.Destroy, true);
             Assert.True(second != null && second.isPlaying);
             Assert.NotSame(first, second);
+
+            // Out of hearing while still loud, it is destroyed once faded out.
+            Assert.True(OnLoad(scene, second, null, OptimiseAudioSources.Destroy, false) != null);
+            Time.time = 1.5f;
+            Assert.True(OnLoad(scene, second, null, OptimiseAudioSources.Destroy, false) == null);
         }
 
-        private AudioSource OffLoad(Scene scene, AudioSource source, bool idlePitchMultiplier)
+        private AudioSource OffLoad(Scene scene, AudioSource source, bool idlePitchMultiplier,
+                                    OptimiseAudioSources optimise = OptimiseAudioSources.Off, bool isAudible = true)
         {
             return DynamicSoundUnloaded(scene.car, null, source, scene.clip, AudioRolloffMode.Logarithmic, scene.audioFloats, scene.mixerGroup,
                                         volume, pitch, Curve(1, 0.6f), Curve(0.2f, 0.4f), scene.dynamicFloats,
-                                        OptimiseAudioSources.Off, true, false, idlePitchMultiplier);
+                                        optimise, isAudible, false, idlePitchMultiplier);
         }
 
         [Fact]
@@ -95,12 +111,18 @@ namespace SoldaTec.Tests
             Assert.Equal(0.6f * 0.8f * (0.8f - 0.5f * 0.25f), source.volume, 4);
             Assert.Equal(1 * 1.2f, source.pitch, 4);
             Assert.Equal(1, OffLoad(scene, source, false).pitch, 4);
+
+            // Out of hearing under Pause, it pauses once faded out.
+            OffLoad(scene, source, true, OptimiseAudioSources.Pause, false);
+            Time.time = 1.5f;
+            Assert.False(OffLoad(scene, source, true, OptimiseAudioSources.Pause, false).isPlaying);
         }
 
-        private AudioSource Limiter(Scene scene, AudioSource source, AudioClip clip, bool useRPMLimit)
+        private AudioSource Limiter(Scene scene, AudioSource source, AudioClip clip, bool useRPMLimit,
+                                    OptimiseAudioSources optimise = OptimiseAudioSources.Off, bool isAudible = true)
         {
             return DynamicSoundMax(scene.car, source, clip, AudioRolloffMode.Logarithmic, scene.audioFloats, scene.mixerGroup,
-                                   Curve(0, 1), Curve(1, 1.2f), load, scene.dynamicFloats, OptimiseAudioSources.Off, true, SoundLevels.Three, useRPMLimit);
+                                   Curve(0, 1), Curve(1, 1.2f), load, scene.dynamicFloats, optimise, isAudible, SoundLevels.Three, useRPMLimit);
         }
 
         [Fact]
@@ -113,6 +135,11 @@ namespace SoldaTec.Tests
             Assert.Equal(1.1f * 1.2f, source.pitch, 4);
 
             Assert.True(Limiter(scene, source, scene.clip, false) == null);
+
+            // Out of hearing under Destroy, it is destroyed once faded out.
+            source = Limiter(scene, Limiter(scene, null, scene.clip, true), scene.clip, true, OptimiseAudioSources.Destroy, false);
+            Time.time = 1.5f;
+            Assert.True(Limiter(scene, source, scene.clip, true, OptimiseAudioSources.Destroy, false) == null);
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Audio;
 using static SoldaTec.DynamicSoundController;
@@ -27,6 +28,8 @@ namespace SoldaTec
 
         private static bool canBePlayed;
         private static readonly float delay = 0.5f;
+        // When each fading source began to fade out over delay.
+        private static readonly Dictionary<AudioSource, float> fadeStartTimes = new Dictionary<AudioSource, float>();
 
         public static OptimiseAudioSources optimiseAudioSources = OptimiseAudioSources.Off;
 
@@ -165,17 +168,20 @@ namespace SoldaTec
                         || (audioSource.isPlaying && ((clipVolCurve.Evaluate(dynamicFloats[0])) * gasState * volMultiplier < dynamicFloats[4])))
                     {
                         rpmLimiterActive = true;
+                        fadeStartTimes.TryAdd(audioSource, newTime);
+                        newTime = fadeStartTimes[audioSource];
 
                         if (Time.time < (newTime + delay))
                         {
                             float t = (newTime + delay - Time.time) / delay;
                             float vol = audioSource.volume;
                             t = t * t;
-                            audioSource.volume = (t * vol) + (audioSource.volume * (1 - t));
+                            audioSource.volume = t * vol;
                         }
 
-                        if (audioSource.volume == 0)
+                        if (audioSource.volume == 0 || Time.time >= (newTime + delay))
                         {
+                            fadeStartTimes.Remove(audioSource);
                             audioSource.Pause();
                         }
                     }
@@ -184,6 +190,10 @@ namespace SoldaTec
                     {
                         rpmLimiterActive = false;
                         audioSource.Play();
+                    }
+                    else
+                    {
+                        fadeStartTimes.Remove(audioSource);
                     }
                 }
 
@@ -194,17 +204,20 @@ namespace SoldaTec
                     if ((audioSource != null && !isAudible) || (audioSource != null && ((clipVolCurve.Evaluate(dynamicFloats[0])) * gasState * volMultiplier < dynamicFloats[4])))
                     {
                         rpmLimiterActive = true;
+                        fadeStartTimes.TryAdd(audioSource, newTime);
+                        newTime = fadeStartTimes[audioSource];
 
                         if (Time.time < (newTime + delay))
                         {
                             float t = (newTime + delay - Time.time) / delay;
                             float vol = audioSource.volume;
                             t = t * t;
-                            audioSource.volume = (t * vol) + (audioSource.volume * (1 - t));
+                            audioSource.volume = t * vol;
                         }
 
-                        if (audioSource.volume == 0)
+                        if (audioSource.volume == 0 || Time.time >= (newTime + delay))
                         {
+                            fadeStartTimes.Remove(audioSource);
                             Destroy(audioSource);
                         }
                     }
@@ -222,6 +235,10 @@ namespace SoldaTec
                                                             true,
                                                             true);
                         }
+                    }
+                    else if (audioSource != null)
+                    {
+                        fadeStartTimes.Remove(audioSource);
                     }
                 }
             }
@@ -348,17 +365,20 @@ namespace SoldaTec
                         || (audioSource.isPlaying && (clipVolCurve.Evaluate(dynamicFloats[0]) * volMultiplier * offLoadState < dynamicFloats[4])))
                     {
                         rpmLimiterActive = true;
+                        fadeStartTimes.TryAdd(audioSource, newTime);
+                        newTime = fadeStartTimes[audioSource];
 
                         if (Time.time < (newTime + delay))
                         {
                             float t = (newTime + delay - Time.time) / delay;
                             float vol = audioSource.volume;
                             t = t * t;
-                            audioSource.volume = (t * vol) + (audioSource.volume * (1 - t));
+                            audioSource.volume = t * vol;
                         }
 
-                        if (audioSource.volume == 0)
+                        if (audioSource.volume == 0 || Time.time >= (newTime + delay))
                         {
+                            fadeStartTimes.Remove(audioSource);
                             audioSource.Pause();
                         }
                     }
@@ -366,6 +386,10 @@ namespace SoldaTec
                     {
                         rpmLimiterActive = true;
                         audioSource.Play();
+                    }
+                    else
+                    {
+                        fadeStartTimes.Remove(audioSource);
                     }
                 }
 
@@ -376,17 +400,20 @@ namespace SoldaTec
                     if ((audioSource != null && !isAudible) || (audioSource != null && (clipVolCurve.Evaluate(dynamicFloats[0])) * volMultiplier * offLoadState < dynamicFloats[4]))
                     {
                         rpmLimiterActive = true;
+                        fadeStartTimes.TryAdd(audioSource, newTime);
+                        newTime = fadeStartTimes[audioSource];
 
                         if (Time.time < (newTime + delay))
                         {
                             float t = (newTime + delay - Time.time) / delay;
                             float vol = audioSource.volume;
                             t = t * t;
-                            audioSource.volume = (t * vol) + (audioSource.volume * (1 - t));
+                            audioSource.volume = t * vol;
                         }
 
-                        if (audioSource.volume == 0)
+                        if (audioSource.volume == 0 || Time.time >= (newTime + delay))
                         {
+                            fadeStartTimes.Remove(audioSource);
                             Destroy(audioSource);
                         }
                     }
@@ -404,6 +431,10 @@ namespace SoldaTec
                                                             true,
                                                             true);
                         }
+                    }
+                    else if (audioSource != null)
+                    {
+                        fadeStartTimes.Remove(audioSource);
                     }
                 }
             }
@@ -492,23 +523,30 @@ namespace SoldaTec
                         if ((audioSource.isPlaying && !isAudible) || (audioSource.isPlaying && (clipVolCurve.Evaluate(dynamicFloats[0]) * dynamicFloats[1] < dynamicFloats[4])))
                         {
                             rpmLimiterActive = true;
+                            fadeStartTimes.TryAdd(audioSource, newTime);
+                            newTime = fadeStartTimes[audioSource];
 
                             if (Time.time < (newTime + delay))
                             {
                                 float t = (newTime + delay - Time.time) / delay;
                                 float vol = audioSource.volume;
                                 t = t * t;
-                                audioSource.volume = (t * vol) + (audioSource.volume * (1 - t));
+                                audioSource.volume = t * vol;
                             }
 
-                            if (audioSource.volume == 0)
+                            if (audioSource.volume == 0 || Time.time >= (newTime + delay))
                             {
+                                fadeStartTimes.Remove(audioSource);
                                 audioSource.Pause();
                             }
                         }
                         else if (!audioSource.isPlaying && isAudible && clipVolCurve.Evaluate(dynamicFloats[0]) * dynamicFloats[1] > dynamicFloats[4])
                         {
                             audioSource.Play();
+                        }
+                        else
+                        {
+                            fadeStartTimes.Remove(audioSource);
                         }
                     }
 
@@ -519,17 +557,20 @@ namespace SoldaTec
                         if ((audioSource != null && !isAudible) || (audioSource != null && (clipVolCurve.Evaluate(dynamicFloats[0]) * dynamicFloats[1] < dynamicFloats[4])))
                         {
                             rpmLimiterActive = true;
+                            fadeStartTimes.TryAdd(audioSource, newTime);
+                            newTime = fadeStartTimes[audioSource];
 
                             if (Time.time < (newTime + delay))
                             {
                                 float t = (newTime + delay - Time.time) / delay;
                                 float vol = audioSource.volume;
                                 t = t * t;
-                                audioSource.volume = (t * vol) + (audioSource.volume * (1 - t));
+                                audioSource.volume = t * vol;
                             }
 
-                            if (audioSource.volume == 0)
+                            if (audioSource.volume == 0 || Time.time >= (newTime + delay))
                             {
+                                fadeStartTimes.Remove(audioSource);
                                 Destroy(audioSource);
                             }
                         }
@@ -547,6 +588,10 @@ namespace SoldaTec
                                                                 true,
                                                                 true);
                             }
+                        }
+                        else if (audioSource != null)
+                        {
+                            fadeStartTimes.Remove(audioSource);
                         }
                     }
                 }
@@ -596,7 +641,7 @@ namespace SoldaTec
                                                           float carCurrentSpeed)
         {
 
-            if (enableReverseGear)
+            if (enableReverseGear && audioClip)
             {
                 if (audioSource != null)
                 {
@@ -705,7 +750,7 @@ namespace SoldaTec
         public static AudioSource DynamicSoundReverseBeep(GameObject audioObjects, AudioSource audioSource, AudioClip audioClip, AudioRolloffMode audioRolloffMode, float[] audioFloats, float beepMasterVolume, AudioMixerGroup audioMixer, OptimiseAudioSources optimiseAudioSources, bool isAudible, bool enableReverseBeep, bool isReversing)
         {
 
-            if (enableReverseBeep)
+            if (enableReverseBeep && audioClip)
             {
                 if (audioSource != null)
                 {
@@ -822,7 +867,7 @@ namespace SoldaTec
                                             float currentSpeed,
                                             float maxSpeed)
         {
-            if (windNoiseEnabled == WindNoiseEnum.On)
+            if (windNoiseEnabled == WindNoiseEnum.On && windClip)
             {
                 windAudioFloats[0] = windMinDistance;
                 windAudioFloats[1] = windMaxDistance;
@@ -1015,7 +1060,7 @@ namespace SoldaTec
                     }
                 }
             }
-            if (enableValves == EngineValve.Off)
+            if (enableValves == EngineValve.Off && audioSource != null)
             {
                 audioSource.volume = 0;
                 Destroy(audioSource);
@@ -1054,7 +1099,7 @@ namespace SoldaTec
                                                     false);
                 }
 
-                if (!audioSource.isPlaying)
+                if (audioSource != null && !audioSource.isPlaying)
                 {
                     canBePlayed = true;
                 }
@@ -1074,15 +1119,15 @@ namespace SoldaTec
                                                     false);
                 }
 
-                if ((audioSource.isPlaying && !isAudible)
-                    || (audioSource.isPlaying && (crackleVolCurve.Evaluate(dynamicFloats[0]) < dynamicFloats[4])))
+                if ((audioSource != null && audioSource.isPlaying && !isAudible)
+                    || (audioSource != null && audioSource.isPlaying && (crackleVolCurve.Evaluate(dynamicFloats[0]) < dynamicFloats[4])))
                 {
                     audioSource.volume = 0;
                     audioSource.Pause();
                     canBePlayed = false;
                 }
 
-                if (!audioSource.isPlaying && isAudible && crackleVolCurve.Evaluate(dynamicFloats[0]) > dynamicFloats[4])
+                if (audioSource != null && !audioSource.isPlaying && isAudible && crackleVolCurve.Evaluate(dynamicFloats[0]) > dynamicFloats[4])
                 {
                     canBePlayed = true;
                 }
@@ -1191,7 +1236,7 @@ namespace SoldaTec
                                                     false);
                 }
 
-                if (!audioSource.isPlaying)
+                if (audioSource != null && !audioSource.isPlaying)
                 {
                     canBePlayed = true;
                 }
@@ -1211,15 +1256,15 @@ namespace SoldaTec
                                                     false);
                 }
 
-                if ((audioSource.isPlaying && !isAudible)
-                    || (audioSource.isPlaying && (crackleVolCurve.Evaluate(dynamicFloats[0]) < dynamicFloats[4])))
+                if ((audioSource != null && audioSource.isPlaying && !isAudible)
+                    || (audioSource != null && audioSource.isPlaying && (crackleVolCurve.Evaluate(dynamicFloats[0]) < dynamicFloats[4])))
                 {
                     audioSource.volume = 0;
                     audioSource.Pause();
                     canBePlayed = false;
                 }
 
-                if (!audioSource.isPlaying && isAudible && crackleVolCurve.Evaluate(dynamicFloats[0]) > dynamicFloats[4])
+                if (audioSource != null && !audioSource.isPlaying && isAudible && crackleVolCurve.Evaluate(dynamicFloats[0]) > dynamicFloats[4])
                 {
                     canBePlayed = true;
                 }
