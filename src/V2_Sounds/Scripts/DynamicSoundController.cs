@@ -17,11 +17,11 @@ namespace SoldaTec
         private static GameObject _windPosition;
         private static AudioMixerGroup _windMixer;
         private static float[] windAudioFloats = new float[4];
-        private static float clipsValue2 = 1;
+        private static float shakenClipsValue = 1;
 
         private static float randomShakeOnce = 0;
         private static float shakeLengthInternal = 1;
-        private static float lenght = 0;
+        private static float currentShakeLength = 0;
         private static int gasJustPressed = 1;
         private static float randomShakingValue = 0;
         private static float randomShakingValue2 = 0;
@@ -1490,20 +1490,20 @@ namespace SoldaTec
 
                     if (carCurrentSpeed > shakeCarMinSpeed && engineCurrentRPM > shakeCarMinRPM && gasJustPressed == 4)
                     {
-                        if (lenght < shakeLengthInternal)
+                        if (currentShakeLength < shakeLengthInternal)
                         {
                             gasPedalValue = Mathf.Lerp((1f - shakeVolumeChange), (engineCurrentRPM / maxRPMLimit), Mathf.Sin(Time.time - Mathf.PI) + 1f);
 
                             if (shakeRateSetting == ShakeRateType.Fix)
                             {
-                                clipsValue2 = engineCurrentRPM / maxRPMLimit - Mathf.Sin(Time.time * (shakeRate)) * (_oscillateRange / 10);
+                                shakenClipsValue = engineCurrentRPM / maxRPMLimit - Mathf.Sin(Time.time * (shakeRate)) * (_oscillateRange / 10);
                             }
                             if (shakeRateSetting == ShakeRateType.Random)
                             {
-                                clipsValue2 = engineCurrentRPM / maxRPMLimit - Mathf.Sin(Time.time * (Random.Range(10, 100))) * (_oscillateRange / 10);
+                                shakenClipsValue = engineCurrentRPM / maxRPMLimit - Mathf.Sin(Time.time * (Random.Range(10, 100))) * (_oscillateRange / 10);
                             }
-                            lenght += Random.Range(0.001f, 0.1f);
-                            clipsValue = clipsValue2;
+                            currentShakeLength += Random.Range(0.001f, 0.1f);
+                            clipsValue = shakenClipsValue;
                         }
                         else
                         {
@@ -1521,7 +1521,7 @@ namespace SoldaTec
                 {
                     gasPedalValue = Mathf.Lerp(gasPedalValue, 0f, Time.deltaTime * gasPedalSimSpeed);
                     clipsValue = (engineCurrentRPM / maxRPMLimit);
-                    lenght = 0;
+                    currentShakeLength = 0;
                     randomShakeOnce = 0;
                     gasJustPressed = 1;
                 }
@@ -1575,20 +1575,20 @@ namespace SoldaTec
                     {
                         if (carCurrentSpeed > shakeCarMinSpeed && engineCurrentRPM > shakeCarMinRPM && gasJustPressed == 4)
                         {
-                            if (lenght < shakeLengthInternal)
+                            if (currentShakeLength < shakeLengthInternal)
                             {
                                 gasPedalValue = Mathf.Lerp((1f - shakeVolumeChange), (engineCurrentRPM / maxRPMLimit), Mathf.Sin(Time.time - Mathf.PI) + 1f);
 
                                 if (shakeRateSetting == ShakeRateType.Fix)
                                 {
-                                    clipsValue2 = engineCurrentRPM / maxRPMLimit - Mathf.Sin(Time.time * (shakeRate)) * (_oscillateRange / 10);
+                                    shakenClipsValue = engineCurrentRPM / maxRPMLimit - Mathf.Sin(Time.time * (shakeRate)) * (_oscillateRange / 10);
                                 }
                                 if (shakeRateSetting == ShakeRateType.Random)
                                 {
-                                    clipsValue2 = engineCurrentRPM / maxRPMLimit - Mathf.Sin(Time.time * (Random.Range(10, 100))) * (_oscillateRange / 10);
+                                    shakenClipsValue = engineCurrentRPM / maxRPMLimit - Mathf.Sin(Time.time * (Random.Range(10, 100))) * (_oscillateRange / 10);
                                 }
-                                lenght += Random.Range(0.01f, 0.12f);
-                                clipsValue = clipsValue2;
+                                currentShakeLength += Random.Range(0.01f, 0.12f);
+                                clipsValue = shakenClipsValue;
                             }
                             else
                             {
@@ -1617,7 +1617,7 @@ namespace SoldaTec
                     {
                         randomShakingValue2 = Random.Range(0.1f, 1);
                     }
-                    lenght = 0;
+                    currentShakeLength = 0;
                     gasPedalValue = Mathf.Lerp(gasPedalValue, 0f, Time.deltaTime * gasPedalSimSpeed);
                     gasJustPressed = 1;
                 }
