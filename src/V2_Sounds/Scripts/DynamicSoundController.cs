@@ -72,7 +72,7 @@ namespace SoldaTec
 
                 float gasState;
                 float volMultiplier;
-                float volMultiplier2;
+                float revLimiterTweaker;
                 bool rpmLimiterActive = false;
 
                 float newTime = Time.time;
@@ -89,12 +89,12 @@ namespace SoldaTec
                 if (isAgressivenessSFX)
                 {
                     volMultiplier = (dynamicFloats[1] * dynamicFloats[5]);
-                    volMultiplier2 = dynamicFloats[7];
+                    revLimiterTweaker = dynamicFloats[7];
                 }
                 else
                 {
                     volMultiplier = dynamicFloats[1];
-                    volMultiplier2 = dynamicFloats[6];
+                    revLimiterTweaker = dynamicFloats[6];
                 }
 
                 if (audioSource != null)
@@ -112,7 +112,7 @@ namespace SoldaTec
                         {
                             if (!rpmLimiterActive)
                             {
-                                audioSource.volume = clipVolCurve.Evaluate(dynamicFloats[0]) * (volMultiplier) * (loadAnimCurve.Evaluate(dynamicFloats[0])) * (gasState) / volMultiplier2;
+                                audioSource.volume = clipVolCurve.Evaluate(dynamicFloats[0]) * (volMultiplier) * (loadAnimCurve.Evaluate(dynamicFloats[0])) * (gasState) / revLimiterTweaker;
                             }
                         }
                     }
@@ -268,7 +268,7 @@ namespace SoldaTec
             {
                 float offLoadState;
                 float volMultiplier;
-                float volMultiplier2;
+                float revLimiterTweaker;
                 bool rpmLimiterActive = false;
 
                 float newTime = Time.time;
@@ -278,12 +278,12 @@ namespace SoldaTec
                 if (isAgressivenessSFX)
                 {
                     volMultiplier = (dynamicFloats[1] * dynamicFloats[5]);
-                    volMultiplier2 = dynamicFloats[7];
+                    revLimiterTweaker = dynamicFloats[7];
                 }
                 else
                 {
                     volMultiplier = dynamicFloats[1];
-                    volMultiplier2 = dynamicFloats[6];
+                    revLimiterTweaker = dynamicFloats[6];
                 }
 
                 if (audioSource != null)
@@ -301,7 +301,7 @@ namespace SoldaTec
                         {
                             if (!rpmLimiterActive)
                             {
-                                audioSource.volume = (clipVolCurve.Evaluate(dynamicFloats[0])) * (volMultiplier) * (offLoadState) / (volMultiplier2);
+                                audioSource.volume = (clipVolCurve.Evaluate(dynamicFloats[0])) * (volMultiplier) * (offLoadState) / (revLimiterTweaker);
                             }
                         }
                     }
