@@ -1005,7 +1005,7 @@ namespace SoldaTec
         }
 
         public static AudioSource ValvesSFX(GameObject valvePosition,
-                                            GameObject audioSources,
+                                            GameObject audioObjects,
                                             AudioSource audioSource,
                                             AudioClip[] valveClips,
                                             AudioRolloffMode audioRolloffMode,
@@ -1033,7 +1033,7 @@ namespace SoldaTec
 
                     if (valvePosition == null)
                     {
-                        audioSource = audioSources.AddComponent<AudioSource>();
+                        audioSource = audioObjects.AddComponent<AudioSource>();
                     }
                     else
                     {
@@ -1071,7 +1071,7 @@ namespace SoldaTec
 
         public static AudioSource MufflerCrackleRandom(GameObject gameObject,
                                                        AudioSource audioSource,
-                                                       AudioClip[] crackleClip,
+                                                       AudioClip[] crackleClips,
                                                        AudioRolloffMode audioRolloffMode,
                                                        AudioMixerGroup audioMixer,
                                                        AnimationCurve crackleVolCurve,
@@ -1091,7 +1091,7 @@ namespace SoldaTec
                 {
                     audioSource = CreateAudioSource(gameObject,
                                                     audioSource,
-                                                    crackleClip[Random.Range(0, crackleClip.Length)],
+                                                    crackleClips[Random.Range(0, crackleClips.Length)],
                                                     audioRolloffMode,
                                                     audioFloats,
                                                     audioMixer,
@@ -1111,7 +1111,7 @@ namespace SoldaTec
                 {
                     audioSource = CreateAudioSource(gameObject,
                                                     audioSource,
-                                                    crackleClip[Random.Range(0, crackleClip.Length)],
+                                                    crackleClips[Random.Range(0, crackleClips.Length)],
                                                     audioRolloffMode,
                                                     audioFloats,
                                                     audioMixer,
@@ -1141,7 +1141,7 @@ namespace SoldaTec
                 {
                     audioSource = CreateAudioSource(gameObject,
                                                     audioSource,
-                                                    crackleClip[Random.Range(0, crackleClip.Length)],
+                                                    crackleClips[Random.Range(0, crackleClips.Length)],
                                                     audioRolloffMode,
                                                     audioFloats,
                                                     audioMixer,
