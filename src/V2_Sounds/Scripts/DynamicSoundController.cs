@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Audio;
-using static SoldaTec.DynamicSoundController;
 
 namespace SoldaTec
 {
@@ -1406,15 +1405,9 @@ namespace SoldaTec
 
         public static void ResetDynamicSoundMixing(AudioMixerGroup audioMixer)
         {
-            {
-                audioMixer.audioMixer.SetFloat("HighFrequency", 1f);
-            }
-            {
-                audioMixer.audioMixer.SetFloat("LowFrequency", 1f);
-            }
-            {
-                audioMixer.audioMixer.SetFloat("MedFrequency", 1f);
-            }
+            audioMixer.audioMixer.SetFloat("HighFrequency", 1f);
+            audioMixer.audioMixer.SetFloat("LowFrequency", 1f);
+            audioMixer.audioMixer.SetFloat("MedFrequency", 1f);
         }
 
         public static (float clipsValue, float gasPedalValue) DynamicEngineLoad(EngineShake engineShakeSetting,
@@ -1627,8 +1620,7 @@ namespace SoldaTec
 
         public static float BasicClipsValue(float engineCurrentRPM, float maxRPMLimit)
         {
-            float clipsValue = engineCurrentRPM / maxRPMLimit;
-            return clipsValue;
+            return engineCurrentRPM / maxRPMLimit;
         }
 
         public static bool AudioDistanceOptimiser(bool isAudible, AudioListener audioListener, GameObject gameObject, float maxDistance)
